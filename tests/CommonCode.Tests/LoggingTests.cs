@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -122,21 +123,24 @@ namespace Torrimex.LoggingUtils.Tests
             string libraryDirectory = Path.GetDirectoryName(typeof(RollingFileTraceListener).Assembly.Location);
             string directory = relative ? Path.GetRelativePath(libraryDirectory, _TempDirectory) : _TempDirectory;
 
+            DateTime before = DateTime.Now;
             using (RollingFileTraceListener listener = CreateListener("1000", "5", directory))
             {
                 listener.WriteLine("logged");
                 listener.Flush();
             }
 
+            // The time stamp sorts by date: months as numbers and a 24-hour clock.
             string file = Assert.Single(Directory.GetFiles(_TempDirectory));
-            Assert.Matches(@"TestLog_\d{4}-\w{3}-\d\d_\d{6}_\d{7}\.txt$", file);
+            string stamp = Path.GetFileNameWithoutExtension(file).Substring("TestLog_".Length);
+            Assert.InRange(DateTime.ParseExact(stamp, "yyyy-MM-dd_HHmmss_fffffff", CultureInfo.InvariantCulture), before, DateTime.Now);
             Assert.Equal("logged" + Environment.NewLine, File.ReadAllText(file));
         }
 
         [Fact]
         public void RollingFileTraceListenerRollsOverAndDeletesTheOldestFiles()
         {
-            File.WriteAllText(Path.Combine(_TempDirectory, "TestLog_2000-Jan-01_010000_0000000.txt"), "oldest");
+            File.WriteAllText(Path.Combine(_TempDirectory, "TestLog_2000-12-01_130000_0000000.txt"), "oldest");
 
             using (RollingFileTraceListener listener = CreateListener("10", "2", _TempDirectory))
             {

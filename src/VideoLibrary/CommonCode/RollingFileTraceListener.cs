@@ -181,10 +181,10 @@ namespace Torrimex.LoggingUtils
         /// <returns>A complete file name for the rolling file.</returns>
         private string GenerateFileName(string baseFileName)
         {
-            // The postfix is in the following format: yyyy-MMM-dd_hhmmss_fffffff
-            // We would have used yyyy-MMM-dd_hh:mm:ss.fffffff, but Windows doesn't allow colon in file names.
+            // The postfix is in the following format: yyyy-MM-dd_HHmmss_fffffff
+            // We would have used yyyy-MM-dd_HH:mm:ss.fffffff, but Windows doesn't allow colon in file names.
 
-            return string.Format("{0}_{1}.txt", baseFileName, DateTime.Now.ToString("yyyy-MMM-dd_hhmmss_fffffff"));
+            return string.Format("{0}_{1}.txt", baseFileName, DateTime.Now.ToString("yyyy-MM-dd_HHmmss_fffffff"));
         }
 
         /// <summary>
@@ -192,8 +192,8 @@ namespace Torrimex.LoggingUtils
         /// </summary>
         private void RemoveExcessFiles()
         {
-            // Looks for: my_file.txt_2003-Jun-15_023530_2200001.txt
-            string filePattern = _BaseFileName + "_" + "????-???-??_??????_???????.txt";
+            // Looks for: my_file.txt_2003-06-15_023530_2200001.txt
+            string filePattern = _BaseFileName + "_" + "????-??-??_??????_???????.txt";
             string[] files = Directory.GetFiles(_Directory, filePattern);
             long numExcessFiles = files.Length - _MaxFiles;
 
