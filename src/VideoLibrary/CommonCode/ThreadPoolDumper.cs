@@ -6,7 +6,7 @@ namespace Torrimex.LoggingUtils
 {
     public class ThreadPoolDumper
     {
-        public static void DumpThreadPoolStatus(TraceFilter TraceFilter)
+        public static void DumpThreadPoolStatus(TraceFilter traceFilter)
         {
             int minWorkerThreads;
             int minIOThreads;           
@@ -23,12 +23,12 @@ namespace Torrimex.LoggingUtils
             string message = string.Format("ThreadPool I/O Threads, Min:{0} Max:{1} Available:{2}\r\n" +
                 "ThreadPool worker Threads, Min:{3} Max:{4} Available:{5}\r\n", minIOThreads, maxIOThreads,
                 availableIOThreads, minWorkerThreads, maxWorkerThreads, availableWorkerThreads);
-            TraceFilter.WriteLine(TraceLevel.Verbose, message);
+            traceFilter.WriteLine(TraceLevel.Verbose, message);
         }
 
-        public static void TestThreadPool(TraceFilter TraceFilter)
+        public static void TestThreadPool(TraceFilter traceFilter)
         {
-            ThreadPool.QueueUserWorkItem(new WaitCallback(ThreadPoolTestCallback), new ThreadPoolCallbackState(TraceFilter));
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ThreadPoolTestCallback), new ThreadPoolCallbackState(traceFilter));
         }
 
         private static void ThreadPoolTestCallback(object state)
